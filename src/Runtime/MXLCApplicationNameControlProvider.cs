@@ -10,7 +10,7 @@ using NationalInstruments.MXLC.Browse;
 namespace NationalInstruments.MXLC.Runtime
 {
     [ExportNameControlProvider]
-    [UdrNamespace("MXLC")]
+    [UdrNamespace(MXLCRefnumInformation.Namespace)]
     public class MXLCApplicationNameControlProvider : RuntimeNameControlProviderBase
     {
         private IScheduledActivityManager _activityManager;
@@ -43,7 +43,7 @@ namespace NationalInstruments.MXLC.Runtime
         {
             get
             {
-                yield return "MXLC";
+                yield return MXLCRefnumInformation.Namespace;
             }
         }
 
@@ -51,7 +51,7 @@ namespace NationalInstruments.MXLC.Runtime
         {
             get
             {
-                yield return "Terminal";
+                yield return MXLCRefnumInformation.TerminalClassName;
             }
         }
 
@@ -64,9 +64,9 @@ namespace NationalInstruments.MXLC.Runtime
             {
                 InternalRefreshTerminalCache(instanceData);
 
-                bool allowFilterByDevice = LookupValue<bool>(instanceData, "mxlcAllowFilterByDevice", false);
-                string filterByDevice = LookupValue<string>(instanceData, "mxlcFilterByDevice", "");
-                bool showAdvanced = LookupValue<bool>(instanceData, "mxlcShowAdvanced", false);
+                bool allowFilterByDevice = LookupValue<bool>(instanceData, MXLCRefnumInformation.AllowFilterByDeviceKey, false);
+                string filterByDevice = LookupValue<string>(instanceData, MXLCRefnumInformation.FilterByDeviceKey, "");
+                bool showAdvanced = LookupValue<bool>(instanceData, MXLCRefnumInformation.ShowAdvancedKey, false);
                 // Records the current change number before reading the cache, so the next
                 // HaveResourcesChanged call for this instance reports no change until the number
                 // moves again.
@@ -76,7 +76,7 @@ namespace NationalInstruments.MXLC.Runtime
                 // when the cache reports support for it.
                 if (terminalCache.SupportsOnBoardClock())
                 {
-                    resources.Add(new IONameControlResource("OnboardClock"));
+                    resources.Add(new IONameControlResource(MXLCRefnumInformation.OnBoardClock));
                 }
                 resources.AddRange(terminalCache.FilterSelect((deviceName, terminal) => new IONameControlResource(terminal.fqName),
                     showAdvanced, allowFilterByDevice, filterByDevice));
@@ -119,9 +119,9 @@ namespace NationalInstruments.MXLC.Runtime
             // Show only the "fq name"s that are filtered by the browse settings i.e. the "fq name" belongs to a device that
             // shows up under the browse settings or the device name matches the filtered device name.
             // Group the "fq name"s by the device name
-            bool allowFilterByDevice = LookupValue<bool>(instanceData, "mxlcAllowFilterByDevice", false);
-            string filterByDevice = LookupValue<string>(instanceData, "mxlcFilterByDevice", "");
-            bool showAdvanced = LookupValue<bool>(instanceData, "mxlcShowAdvanced", false);
+            bool allowFilterByDevice = LookupValue<bool>(instanceData, MXLCRefnumInformation.AllowFilterByDeviceKey, false);
+            string filterByDevice = LookupValue<string>(instanceData, MXLCRefnumInformation.FilterByDeviceKey, "");
+            bool showAdvanced = LookupValue<bool>(instanceData, MXLCRefnumInformation.ShowAdvancedKey, false);
             // Each match becomes (device name, (unqualified name, fully qualified name)) and is
             // grouped by device name for the dialog.
             var groupByFQTerminal = terminalCache.FilterSelect((deviceName, terminal) => Tuple.Create(deviceName, Tuple.Create(terminal.uqName, terminal.fqName)), showAdvanced, allowFilterByDevice, filterByDevice).GroupBy(tuple => tuple.Item1, tuple => tuple.Item2);
