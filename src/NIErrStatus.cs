@@ -285,9 +285,9 @@ namespace NationalInstruments.MXLC
 		/// </summary>
 		private static UInt32 CalcDescSizeToAllocate(UInt32 size)
 		{
-			if (size <= 512)
+			if (size <= MIN_JSON_SIZE)
 			{
-				return 512;
+				return MIN_JSON_SIZE;
 			}
 			size--;
 			size |= size >> 1;
