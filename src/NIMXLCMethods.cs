@@ -158,9 +158,9 @@ namespace NationalInstruments.MXLC
 			{
 				len++;
 			}
-			byte[] rawLen = new byte[len];
-			Marshal.Copy(rawUtf8, rawLen, 0, rawLen.Length);
-			return Encoding.UTF8.GetString(rawLen);
+			byte[] rawBytes = new byte[len];
+			Marshal.Copy(rawUtf8, rawBytes, 0, rawBytes.Length);
+			return Encoding.UTF8.GetString(rawBytes);
 		}
 	}
 }
